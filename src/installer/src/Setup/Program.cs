@@ -8,7 +8,6 @@ internal static class Program
     [STAThread]
     private static void Main()
     {
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new SetupForm());
@@ -17,7 +16,7 @@ internal static class Program
 
 public class SetupForm : Form
 {
-    private const string DownloadUrl = "https://downloads.example/DoomyVoice.exe";
+    private static readonly string DownloadUrl = Environment.GetEnvironmentVariable("DOOMYVOICE_DOWNLOAD_URL") ?? "https://downloads.example/DoomyVoice.exe";
 
     private readonly TextBox _installPathBox;
     private readonly Button _browseButton;
@@ -130,7 +129,6 @@ public class SetupForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Choisis le dossier où installer Doomy Voice",
-            UseDescriptionForTitle = true,
             SelectedPath = Directory.Exists(_installPathBox.Text)
                 ? _installPathBox.Text
                 : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
@@ -234,7 +232,7 @@ public class SetupForm : Form
         {
             try
             {
-                await File.WriteAllBytesAsync(exePath, bytes);
+                File.WriteAllBytes(exePath, bytes);
                 return;
             }
             catch (IOException) when (attempt < maxAttempts)

@@ -248,12 +248,11 @@ public class SetupForm : Form
 
         var shellType = Type.GetTypeFromProgID("WScript.Shell")
             ?? throw new InvalidOperationException("WScript.Shell unavailable.");
-        var shell = Activator.CreateInstance(shellType)!;
+        dynamic shell = Activator.CreateInstance(shellType)!;
 
         try
         {
-            dynamic wsh = shell;
-            dynamic link = wsh.CreateShortcut(shortcutPath);
+            dynamic link = shell.CreateShortcut(shortcutPath);
             link.TargetPath = targetPath;
             link.WorkingDirectory = Path.GetDirectoryName(targetPath);
             link.IconLocation = targetPath;
